@@ -338,7 +338,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
                 CcsTracer.LogCheckCallBasic(checkCall);
                 //SAVE the Checkcall
                 recordChanged = Dal.SaveCheckCallAnomaly(checkCall);
-                welrobex.Diagnostics.WelrobexDiagnostics.LogInfo("SaveCheckCallRecieved returned siteID = {1}", checkCall.SiteID);
+                welrobex.Diagnostics.WelrobexDiagnostics.LogInfo("SaveCheckCallRecieved returned siteID = {0}", checkCall.SiteID);
 
                 //Find matching anomalyDetails  
                 CheckCallAnomalyDetail anomalyDetail = checkCall.AnomalyDetails.Find(delegate(CheckCallAnomalyDetail x) { return x.SiteID == checkCall.SiteID; });
@@ -350,7 +350,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
                         //Raise anomaly or update due-time
                         string occurranceDetail = string.Format("SITEID={0}", checkCall.SiteID);
                         // Passing 0 as the schedule id lets the data layer find the schedule; a
-                        // positive return is taken as the schedule that was matched.
+                        // positive return is the new anomaly's code, which the due-time reset takes.
                         ccsID = Dal.CheckCallRaiseAnomoly(checkCallTime, anomalyDetail, checkCall.EmployeeClockNumber,
                             occurranceDetail, 0);
                     }

@@ -491,8 +491,8 @@ namespace Welrobex.IS.Libraries.CheckCalls
         }
 
         /// <summary>
-        /// The result is -99 after an exception and -1 otherwise. Callers see success through the
-        /// rows added to checkCall.AnomalyDetails, not through the return value.
+        /// The result is 0 once the read completes and -99 after an exception. The anomaly rows
+        /// are added to checkCall.AnomalyDetails.
         /// </summary>
         public int SaveCheckCallAnomaly(CheckCallBasic checkCall)
         {
@@ -534,6 +534,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
                             checkCall.AnomalyDetails.Add(anomalyDetail);
                         }
                         r.Close();
+                        res = 0;
                     }
                 }
             }
@@ -738,6 +739,12 @@ namespace Welrobex.IS.Libraries.CheckCalls
                         cmd.Parameters.Add(resultVal);
 
                         cmd.ExecuteNonQuery();
+
+                        int excCode = (int)resultVal.Value;
+                        if (excCode > 0)
+                        {
+                            res = excCode;
+                        }
                     }
                 }
             }
@@ -862,7 +869,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
                         cmd.Connection = conn;
                         cmd.CommandType = System.Data.CommandType.StoredProcedure;
                         cmd.CommandText = "welrobex_rsa_CheckCallMissed_SetProcessed";
-                        cmd.Parameters.Add("@ccpID", System.Data.SqlDbType.Int).Value = missedCall.CheckCallScheduleID;
+                        cmd.Parameters.Add("@ccpID", System.Data.SqlDbType.Int).Value = missedCall.ProjectedID;
 
                         SqlParameter recordCount = new SqlParameter("@recordCount", System.Data.SqlDbType.Int);
                         recordCount.Direction = System.Data.ParameterDirection.InputOutput;
