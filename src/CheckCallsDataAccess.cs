@@ -76,10 +76,10 @@ namespace Welrobex.IS.Libraries.CheckCalls
             //  1 : Connection is good but RSA database not initialised
             //  2 : Failed to connect to database
             int res = 2;
-            // The text built here goes back to the caller. It starts with the full connection
-            // string exactly as configured, followed by the version line or the exception text.
+            // The text built here goes back to the caller. It starts with the connection string,
+            // its password masked, followed by the version line or the exception text.
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.AppendLine(string.Format("ConnectionString='{0}'", ConnectionString));
+            stringBuilder.AppendLine(string.Format("ConnectionString='{0}'", Diagnostics.CcsTracer.MaskConnectionString(ConnectionString)));
 
             try
             {
@@ -785,7 +785,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
                         cmd.Parameters.Add("@excDetail", System.Data.SqlDbType.VarChar, 50).Value = excDetail;
                         cmd.Parameters.Add("@CCD_Id", System.Data.SqlDbType.BigInt, 5).Value = CCD_Id;
                         cmd.Parameters.Add("@excWKDCode", System.Data.SqlDbType.Char, 10).Value = WKDCode;
-                        cmd.Parameters.Add("@excShiftDate", System.Data.SqlDbType.DateTime).Value = DBNull.Value;
+                        cmd.Parameters.Add("@excShiftDate", System.Data.SqlDbType.DateTime).Value = ShiftDate;
 
                         SqlParameter resultVal = new SqlParameter("@outputExcCode", System.Data.SqlDbType.Int);
                         resultVal.Direction = System.Data.ParameterDirection.InputOutput;

@@ -58,6 +58,7 @@ namespace CheckCalls.Tests
             Assert.Equal(expected, standIn.Open().TestConnection(out string response));
             Assert.Contains(text, response);
             Assert.Equal(expected == 0, response.Contains("RSADBVersion="));
+            Assert.Contains("password=*****", response);
         }
 
         [Fact]

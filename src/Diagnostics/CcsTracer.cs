@@ -33,11 +33,11 @@ namespace Welrobex.IS.Libraries.CheckCalls.Diagnostics
             }
         }
 
-        private static string MaskConnectionString(string connectionString)
+        internal static string MaskConnectionString(string connectionString)
         {
             try
             {
-                // Password values are replaced before logging so they do not appear in the trace.
+                // Password values are replaced before logging or showing so they do not appear in the text.
                 DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
                 builder.ConnectionString = connectionString;
                 foreach (string key in new[] { "Password", "Pwd" })
