@@ -6,9 +6,9 @@ namespace Welrobex.IS.Libraries.CheckCalls
     /// Thin wrapper over a List of expressions; the indexer and Add go straight to Items, so
     /// replacing Items replaces the contents.
     /// </summary>
-    internal class TemporalExpressionCollectionx
+    internal class TemporalExpressionCollection
     {
-        public TemporalExpressionCollectionx()
+        public TemporalExpressionCollection()
         {
             Items = new List<TemporalExpression>();
         }
