@@ -274,7 +274,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
 
             try
             {
-                DataTable d = Dal.GetStaticData1();
+                DataTable d = Dal.GetStaticData();
 
                 if (d != null)
                 {

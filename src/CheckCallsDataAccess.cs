@@ -129,7 +129,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
             return res;
         }
 
-        public System.Data.DataTable GetStaticData1()
+        public System.Data.DataTable GetStaticData()
         {
             System.Data.DataTable dtReturn = null;
             try
@@ -172,7 +172,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
             catch (Exception ex)
             {
                 welrobex.Diagnostics.WelrobexDiagnostics.LogException(ex,
-                    @"!Exception in DAL_CheckCalls.GetStaticData1 - " + (DateTime.Now).ToString("dd/MM/yyyy HH:mm:ss"));
+                    @"!Exception in DAL_CheckCalls.GetStaticData - " + (DateTime.Now).ToString("dd/MM/yyyy HH:mm:ss"));
             }
 
             return dtReturn;
