@@ -328,7 +328,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
         private int CheckCallReceived(CheckCallBasic checkCall)
         {
             int recordChanged = -1;
-            int ccsID = -1;
+            int excCode = -1;
             // The same captured time is used for the anomaly, the distress email and the due-time
             // reset.
             DateTime checkCallTime = DateTime.Now;
@@ -351,14 +351,14 @@ namespace Welrobex.IS.Libraries.CheckCalls
                         string occurranceDetail = string.Format("SITEID={0}", checkCall.SiteID);
                         // Passing 0 as the schedule id lets the data layer find the schedule; a
                         // positive return is the new anomaly's code, which the due-time reset takes.
-                        ccsID = Dal.CheckCallRaiseAnomoly(checkCallTime, anomalyDetail, checkCall.EmployeeClockNumber,
+                        excCode = Dal.CheckCallRaiseAnomoly(checkCallTime, anomalyDetail, checkCall.EmployeeClockNumber,
                             occurranceDetail, 0);
                     }
 
                     // When there is no anomaly detail for the site, or AnomalyRaise is false,
-                    // ccsID stays -1, and neither the distress email nor the due-time reset
+                    // excCode stays -1, and neither the distress email nor the due-time reset
                     // happens.
-                    if (ccsID > 0)
+                    if (excCode > 0)
                     {
                         // A distress call only sends the email; it does not reset due times.
                         if (checkCall.IsDistress)
@@ -369,7 +369,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
                         else
                         {
                             //Reset Check Call DueTimes
-                            Dal.CheckCallReceivedUpdateDueTimes(checkCallTime, checkCall.EmployeeClockNumber, ccsID);
+                            Dal.CheckCallReceivedUpdateDueTimes(checkCallTime, checkCall.EmployeeClockNumber, excCode);
                         }
                     }
                 }
