@@ -33,7 +33,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
 
         public string ZVersion()
         {
-            return (ZInfo.ZVersionx());
+            return ZInfo.ZVersion();
         }
 
         /// <summary>
