@@ -39,9 +39,8 @@ namespace Welrobex.IS.Libraries.CheckCalls
 
         public CheckCallProjectedDueTime this[int index]
         {
-            // The cast is redundant because the list is already typed; an index out of range
-            // throws ArgumentOutOfRangeException.
-            get { return (CheckCallProjectedDueTime)Items[index]; }
+            // An index out of range throws ArgumentOutOfRangeException.
+            get { return Items[index]; }
             set { Items[index] = value; }
         }
 
@@ -125,7 +124,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
 
         public CheckCallSchedule this[int index]
         {
-            get { return (CheckCallSchedule)Items[index]; }
+            get { return Items[index]; }
             set { Items[index] = value; }
         }
 

@@ -1284,8 +1284,6 @@ namespace Welrobex.IS.Libraries.CheckCalls
 
             // CCS_ID must be a non-null int. A null in this or any other column read with a typed
             // getter throws, and that aborts the whole list in the caller.
-            int ccsID = sdr.GetInt32(sdr.GetOrdinal("CCS_ID"));
-            checkCallSchedule.CheckCallScheduleID       = ccsID;
             checkCallSchedule.CheckCallScheduleID       = sdr.GetInt32(sdr.GetOrdinal("CCS_ID"));
             checkCallSchedule.SiteID                    = sdr.GetString(sdr.GetOrdinal("RSIT_ID"));
             checkCallSchedule.Name                      = sdr.GetString(sdr.GetOrdinal("CCS_Name"));
@@ -1298,8 +1296,8 @@ namespace Welrobex.IS.Libraries.CheckCalls
                                                                 (typeof(CheckCallSchedulePublicHolidayMode), sdr.GetInt32(sdr.GetOrdinal("CCS_PublicHolidayMode")));
             // Only the date part of the created and modified times is kept. Two changes on the
             // same day look identical here.
-            checkCallSchedule.DateCreated               = ((DateTime)sdr.GetDateTime(sdr.GetOrdinal("CCS_Created"))).Date;
-            checkCallSchedule.DateModified              = ((DateTime)sdr.GetDateTime(sdr.GetOrdinal("CCS_Modified"))).Date;
+            checkCallSchedule.DateCreated               = sdr.GetDateTime(sdr.GetOrdinal("CCS_Created")).Date;
+            checkCallSchedule.DateModified              = sdr.GetDateTime(sdr.GetOrdinal("CCS_Modified")).Date;
             checkCallSchedule.VersionNumber             = sdr.GetInt32(sdr.GetOrdinal("CCS_Version"));
 
             // get the temporal exprassion data on its own
@@ -1333,15 +1331,15 @@ namespace Welrobex.IS.Libraries.CheckCalls
                 txpr.FreqRecurrenceFactor = sdr.GetInt32(sdr.GetOrdinal("freq_recurrence_factor"));
 
                 // This seemed like the easiest way to do it
-                txpr.ActiveStartDate = ((DateTime)sdr.GetDateTime(sdr.GetOrdinal("active_start_date"))).Date;
+                txpr.ActiveStartDate = sdr.GetDateTime(sdr.GetOrdinal("active_start_date")).Date;
                 // Only the time of day is kept. This pairs with the 1900-01-01 dummy date used
                 // when saving.
-                txpr.ActiveStartTime = ((DateTime)sdr.GetDateTime(sdr.GetOrdinal("active_start_time"))).TimeOfDay;
-                txpr.ActiveEndDate = ((DateTime)sdr.GetDateTime(sdr.GetOrdinal("active_end_date"))).Date;
-                txpr.ActiveEndTime = ((DateTime)sdr.GetDateTime(sdr.GetOrdinal("active_end_time"))).TimeOfDay;
+                txpr.ActiveStartTime = sdr.GetDateTime(sdr.GetOrdinal("active_start_time")).TimeOfDay;
+                txpr.ActiveEndDate = sdr.GetDateTime(sdr.GetOrdinal("active_end_date")).Date;
+                txpr.ActiveEndTime = sdr.GetDateTime(sdr.GetOrdinal("active_end_time")).TimeOfDay;
 
-                txpr.DateCreated = ((DateTime)sdr.GetDateTime(sdr.GetOrdinal("TXPR_Created"))).Date;
-                txpr.DateModified = ((DateTime)sdr.GetDateTime(sdr.GetOrdinal("TXPR_Modified"))).Date;
+                txpr.DateCreated = sdr.GetDateTime(sdr.GetOrdinal("TXPR_Created")).Date;
+                txpr.DateModified = sdr.GetDateTime(sdr.GetOrdinal("TXPR_Modified")).Date;
                 txpr.VersionNumber = sdr.GetInt32(sdr.GetOrdinal("TXPR_Version"));
                 res = true;
             }
@@ -1402,7 +1400,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
             while (sdr.Read())
             {
                 CheckCallAnomalyDetail anomalyDetail = new CheckCallAnomalyDetail();
-                anomalyDetail.SiteID            = sdr.GetString(sdr.GetOrdinal("RSIT_ID")).ToString();
+                anomalyDetail.SiteID            = sdr.GetString(sdr.GetOrdinal("RSIT_ID"));
                 anomalyDetail.SiteName          = sdr.GetString(sdr.GetOrdinal("RSIT_Name"));
                 anomalyDetail.AnomalyCode       = sdr.GetString(sdr.GetOrdinal("EXT_Code"));
                 anomalyDetail.AnomalyRaise      = (sdr.GetString(sdr.GetOrdinal("EXT_Raise")) == "Y") ? true : false;

@@ -92,7 +92,7 @@ namespace Welrobex.IS.Libraries.CheckCalls.Diagnostics
         {
             if (WelrobexTracerLogLevel.TraceVerbose)
             {
-                Trace.WriteLine(string.Format("#4 CheckCallSchedule:", Array.Empty<object>()));
+                Trace.WriteLine(string.Format("#4 CheckCallSchedule:"));
                 Trace.Indent();
                 if (ccs != null)
                 {
@@ -155,7 +155,7 @@ namespace Welrobex.IS.Libraries.CheckCalls.Diagnostics
         {
             if (WelrobexTracerLogLevel.TraceInfo)
             {
-                Trace.WriteLine(string.Format("#3 LogCheckCallBasic:", Array.Empty<object>()));
+                Trace.WriteLine(string.Format("#3 LogCheckCallBasic:"));
                 Trace.Indent();
                 // checkCallBasic is not null-checked, unlike the other log methods.
                 Trace.WriteLine(string.Format("SiteID = {0}", checkCallBasic.SiteID));
