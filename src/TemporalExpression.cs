@@ -221,9 +221,7 @@ namespace Welrobex.IS.Libraries.CheckCalls
             // every x week(s) on
             if (FreqRecurrenceFactor == 1)
             {
-                // The format has no placeholders, so the extra arguments do not appear in the
-                // output.
-                description.Append(string.Format("Every week on", FreqRecurrenceFactor, GetPluraliser(FreqRecurrenceFactor)));
+                description.Append("Every week on");
             }
             else
             {
@@ -277,19 +275,19 @@ namespace Welrobex.IS.Libraries.CheckCalls
             // FreqRelativeIntervalTypes, not 1 to 5.
             switch (FreqRelativeInterval)
             {
-                case 1:
+                case (int)FreqRelativeIntervalTypes.First:
                     description.Append(" first");
                     break;
-                case 2:
+                case (int)FreqRelativeIntervalTypes.Second:
                     description.Append(" second");
                     break;
-                case 4: 
+                case (int)FreqRelativeIntervalTypes.Third: 
                     description.Append(" third"); 
                     break;
-                case 8:
+                case (int)FreqRelativeIntervalTypes.Fourth:
                     description.Append(" fourth");
                     break;
-                case 16:
+                case (int)FreqRelativeIntervalTypes.Last:
                     description.Append(" last");
                     break;
                 default:
@@ -300,22 +298,22 @@ namespace Welrobex.IS.Libraries.CheckCalls
             // FreqIntervalMonthlyDays.
             switch (FreqInterval)
             {
-                case 1:
-                case 2:
-                case 3:
-                case 4:
-                case 5:
-                case 6:
-                case 7:
+                case (int)FreqIntervalMonthlyDays.Sunday:
+                case (int)FreqIntervalMonthlyDays.Monday:
+                case (int)FreqIntervalMonthlyDays.Tuesday:
+                case (int)FreqIntervalMonthlyDays.Wednesday:
+                case (int)FreqIntervalMonthlyDays.Thursday:
+                case (int)FreqIntervalMonthlyDays.Friday:
+                case (int)FreqIntervalMonthlyDays.Saturday:
                     description.Append(string.Format(" {0}", DayOfWeekDate.AddDays(FreqInterval).DayOfWeek.ToString().Substring(0, 3)));
                     break;
-                case 8:
+                case (int)FreqIntervalMonthlyDays.Day:
                     description.Append(" day");
                     break;
-                case 9:
+                case (int)FreqIntervalMonthlyDays.Weekday:
                     description.Append(" week day");
                     break;
-                case 10:
+                case (int)FreqIntervalMonthlyDays.Weekend:
                     description.Append(" weekend day");
                     break;
                 default:
